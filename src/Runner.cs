@@ -29,6 +29,9 @@ namespace SoapBox
         /// <summary>The screen is always 192 x 128 pixels.</summary>
         public const int Width = 192, Height = 128;
 
+        /// <summary>Where the screen's corner sits in the handheld.</summary>
+        public const int Left = Handheld.ScreenX, Top = Handheld.ScreenY;
+
         /// <summary>How many update steps run for every second of game time.</summary>
         public const int UpdatesPerSecond = 60;
 
