@@ -97,7 +97,9 @@ namespace SoapBox
                 if (IsMark(line)) { cart.Take(section, body); section = line; body = new List<string>(); continue; }
                 if (section != null) body.Add(line);
             }
-            // The last section has no mark after it to end it, so it is taken here.
+            // The last section has no mark after it to end it, so it is taken here, less the empty
+            // line that the file's final line break leaves.
+            if (body.Count > 0 && body[body.Count - 1].Length == 0) body.RemoveAt(body.Count - 1);
             cart.Take(section, body);
             return cart;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx;
 using UnityEngine;
 using Xunit;
@@ -38,7 +39,18 @@ public abstract class Session : IDisposable
     private protected static Settings S => Plugin.Settings;
     private protected string Carts => Path.Combine(Dir, "carts");
 
-    private protected static void Do(params string[] steps) => Host.Run(steps);
+    /// <summary>Runs steps; a point given by At is placed on the window as it is laid out at that step.</summary>
+    private protected static void Do(params string[] steps)
+    {
+        foreach (string step in steps)
+            Host.Step(Regex.Replace(step, @"@(-?\d+),(-?\d+)", m =>
+            {
+                Rect panel = Get<Rect>("_panel");
+                int scale = Get<int>("_scale");
+                return $"{panel.x + int.Parse(m.Groups[1].Value) * scale + scale / 2} " +
+                       $"{panel.y + int.Parse(m.Groups[2].Value) * scale + scale / 2}";
+            }));
+    }
 
     /// <summary>Opens the console with the controls card already seen.</summary>
     private protected static void Open(params string[] then)
@@ -70,13 +82,8 @@ public abstract class Session : IDisposable
     private protected static Runner Runner => Get<Runner>("_runner");
     private protected static EditView Edit => Get<EditView>("_edit");
 
-    /// <summary>The screen point of an art pixel of the window as it is laid out now.</summary>
-    private protected static string At(int x, int y)
-    {
-        Rect panel = Get<Rect>("_panel");
-        int scale = Get<int>("_scale");
-        return $"{panel.x + x * scale + scale / 2} {panel.y + y * scale + scale / 2}";
-    }
+    /// <summary>An art pixel of the window, placed when its step runs.</summary>
+    private protected static string At(int x, int y) => $"@{x},{y}";
 
     /// <summary>A point of the handheld's shell, below the header and the gap.</summary>
     private protected static string OnShell(int x, int y) => At(x, y + Header.Height + 2);
