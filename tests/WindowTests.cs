@@ -119,5 +119,8 @@ public class WindowTests : Session
         }
         Do("game free", "game show", Click(OnScreen(90, 60)), "game store", "wait 1");
         Assert.True(ConsoleWindow.HoldsKeys);
+        ShellLink.ConsoleTyping = true;
+        Do("wait 1");
+        Assert.False(ConsoleWindow.HoldsKeys);
     }
 }
