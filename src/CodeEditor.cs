@@ -267,6 +267,7 @@ namespace SoapBox
                         _lines.RemoveAt(Line);
                         Line--;
                     }
+                    _wantCol = Col;
                     Deselect();
                     Edited();
                     return;

@@ -503,7 +503,9 @@ namespace SoapBox
             {
                 if (frameHit)
                 {
-                    if (_hover != Header.Button.None) _pressedButton = _hover;
+                    // A press on ? with the card up only closes it, so its release doesn't show it again.
+                    if (_hover == Header.Button.Help && _card == Card.Help) _card = Card.None;
+                    else if (_hover != Header.Button.None) _pressedButton = _hover;
                     else PressTitleRow(mouse);
                 }
                 else if (screenHit) PressFrame(sx, sy, onScreen);

@@ -37,6 +37,17 @@ public class RulesTests
     }
 
     [Fact]
+    public void UpAndDownAimAtTheColumnOfTheLastEditOrMove()
+    {
+        var code = new CodeEditor();
+        code.Load("-- edit test here\nfunction _draw()");
+        code.Update(Keys(EditKey.End, EditKey.Backspace, EditKey.Backspace, EditKey.Backspace, EditKey.Backspace,
+            EditKey.Backspace, EditKey.Down));
+        code.Update(Typed("|"));
+        Assert.Equal("-- edit test\nfunction _dr|aw()", code.Text);
+    }
+
+    [Fact]
     public void TypingMergesIntoOneUndoStepUntilAPauseOrAMove()
     {
         var code = new CodeEditor();

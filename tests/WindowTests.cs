@@ -52,6 +52,10 @@ public class WindowTests : Session
         Assert.Equal("None", State("_card"));
         Do(Click(At(226, 6)));
         Assert.Equal("Help", State("_card"));
+        Do(Click(At(226, 6)));
+        Assert.Equal("None", State("_card"));
+        Do(Click(At(226, 6)));
+        Assert.Equal("Help", State("_card"));
         Do(Click(OnScreen(90, 60)));
         Assert.Equal("None", State("_card"));
     }
