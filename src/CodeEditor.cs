@@ -123,8 +123,8 @@ namespace SoapBox
             // The wheel moves the view, not the caret.
             if (input.Wheel != 0f)
             {
-                // The view scrolls no further than a full last page.
-                int top = Math.Max(0, _lines.Count - _rows);
+                // The view scrolls no further than a full last page, or than where it already is.
+                int top = Math.Max(Top, Math.Max(0, _lines.Count - _rows));
                 // A positive wheel turn scrolls up, three lines per step.
                 Top = Clamp(Top - Math.Sign(input.Wheel) * 3, 0, top);
                 Version++;

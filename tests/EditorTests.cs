@@ -60,6 +60,11 @@ public class EditorTests : Session
         Assert.False(Edit.ShowHelp);
         Do("move " + At(100, 100), "scroll -1");
         Assert.Equal(3, Code.Top);
+
+        Keys(Ctrl("Home"), "type --", Ctrl("End"), "key Return", "type x = nil + 1", Ctrl("R"), "wait 2", "key X");
+        int top = Code.Top;
+        Do("scroll -1");
+        Assert.Equal(top, Code.Top);
     }
 
     [Fact]
