@@ -441,58 +441,58 @@ namespace SoapBox
         {
 
             // Graphics
-            Set(_script.Globals, "cls", _ =>
+            Set(_script.Globals, "cls", args =>
             {
-                Screen.Clear(Has(_, 0) ? Int(_, 0) & 15 : 0);
+                Screen.Clear(Has(args, 0) ? Int(args, 0) & 15 : 0);
                 _cursorX = _cursorY = 0;
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "color", _ => { int old = _pen; if (Has(_, 0)) _pen = Int(_, 0) & 15; return DynValue.NewNumber(old); });
-            Set(_script.Globals, "pset", _ => { Screen.Pset(Int(_, 0), Int(_, 1), Colour(_, 2)); return DynValue.Nil; });
-            Set(_script.Globals, "pget", _ => DynValue.NewNumber(Screen.Pget(Int(_, 0), Int(_, 1)) & 15));
-            Set(_script.Globals, "line", _ => { Screen.Line(Int(_, 0), Int(_, 1), Int(_, 2), Int(_, 3), Colour(_, 4)); return DynValue.Nil; });
-            Set(_script.Globals, "rect", _ => { Screen.Rect(Int(_, 0), Int(_, 1), Int(_, 2), Int(_, 3), Colour(_, 4)); return DynValue.Nil; });
-            Set(_script.Globals, "rectf", _ => { Screen.RectFill(Int(_, 0), Int(_, 1), Int(_, 2), Int(_, 3), Colour(_, 4)); return DynValue.Nil; });
-            Set(_script.Globals, "rrect", _ => { Screen.RoundRect(Int(_, 0), Int(_, 1), Int(_, 2), Int(_, 3), Int(_, 4), Colour(_, 5)); return DynValue.Nil; });
-            Set(_script.Globals, "rrectf", _ => { Screen.RoundRectFill(Int(_, 0), Int(_, 1), Int(_, 2), Int(_, 3), Int(_, 4), Colour(_, 5)); return DynValue.Nil; });
-            Set(_script.Globals, "circ", _ => { Screen.Circ(Int(_, 0), Int(_, 1), Int(_, 2), Colour(_, 3)); return DynValue.Nil; });
-            Set(_script.Globals, "circf", _ => { Screen.CircFill(Int(_, 0), Int(_, 1), Int(_, 2), Colour(_, 3)); return DynValue.Nil; });
-            Set(_script.Globals, "print", _ =>
+            Set(_script.Globals, "color", args => { int old = _pen; if (Has(args, 0)) _pen = Int(args, 0) & 15; return DynValue.NewNumber(old); });
+            Set(_script.Globals, "pset", args => { Screen.Pset(Int(args, 0), Int(args, 1), Colour(args, 2)); return DynValue.Nil; });
+            Set(_script.Globals, "pget", args => DynValue.NewNumber(Screen.Pget(Int(args, 0), Int(args, 1)) & 15));
+            Set(_script.Globals, "line", args => { Screen.Line(Int(args, 0), Int(args, 1), Int(args, 2), Int(args, 3), Colour(args, 4)); return DynValue.Nil; });
+            Set(_script.Globals, "rect", args => { Screen.Rect(Int(args, 0), Int(args, 1), Int(args, 2), Int(args, 3), Colour(args, 4)); return DynValue.Nil; });
+            Set(_script.Globals, "rectf", args => { Screen.RectFill(Int(args, 0), Int(args, 1), Int(args, 2), Int(args, 3), Colour(args, 4)); return DynValue.Nil; });
+            Set(_script.Globals, "rrect", args => { Screen.RoundRect(Int(args, 0), Int(args, 1), Int(args, 2), Int(args, 3), Int(args, 4), Colour(args, 5)); return DynValue.Nil; });
+            Set(_script.Globals, "rrectf", args => { Screen.RoundRectFill(Int(args, 0), Int(args, 1), Int(args, 2), Int(args, 3), Int(args, 4), Colour(args, 5)); return DynValue.Nil; });
+            Set(_script.Globals, "circ", args => { Screen.Circ(Int(args, 0), Int(args, 1), Int(args, 2), Colour(args, 3)); return DynValue.Nil; });
+            Set(_script.Globals, "circf", args => { Screen.CircFill(Int(args, 0), Int(args, 1), Int(args, 2), Colour(args, 3)); return DynValue.Nil; });
+            Set(_script.Globals, "print", args =>
             {
-                string text = _.Count > 0 ? _[0].ToPrintString() : "";
-                int size = Math.Max(1, Math.Min(8, Has(_, 4) ? Int(_, 4) : 1));
+                string text = args.Count > 0 ? args[0].ToPrintString() : "";
+                int size = Math.Max(1, Math.Min(8, Has(args, 4) ? Int(args, 4) : 1));
                 int lines = 1;
                 foreach (char ch in text) if (ch == '\n') lines++;
-                if (Has(_, 1) || Has(_, 2)) return DynValue.NewNumber(Screen.Print(text, Int(_, 1), Int(_, 2), Colour(_, 3), size));
+                if (Has(args, 1) || Has(args, 2)) return DynValue.NewNumber(Screen.Print(text, Int(args, 1), Int(args, 2), Colour(args, 3), size));
 
-                int end = Screen.Print(text, _cursorX, _cursorY, Colour(_, 3), size);
+                int end = Screen.Print(text, _cursorX, _cursorY, Colour(args, 3), size);
                 // Only unpositioned prints move the cursor down, by 10 pixels per line times the
                 // size. Two lines at size 2 move it 40.
                 _cursorY += lines * (10 * size); return DynValue.NewNumber(end);
             });
 
             // Pictures and their maps
-            Set(_script.Globals, "spr", _ =>
+            Set(_script.Globals, "spr", args =>
             {
-                int n = Int(_, 0) & 255;
-                int w = Math.Max(1, Has(_, 3) ? Int(_, 3) : 1), h = Math.Max(1, Has(_, 4) ? Int(_, 4) : 1);
+                int n = Int(args, 0) & 255;
+                int w = Math.Max(1, Has(args, 3) ? Int(args, 3) : 1), h = Math.Max(1, Has(args, 4) ? Int(args, 4) : 1);
                 // Sprite n sits at column n % 16 and row n / 16, so sprite 37 starts at (40, 16).
                 // The size is kept between one sprite and the whole sheet.
-                Screen.Blit(Cart.Sprites, (n % 16) * 8, (n / 16) * 8, Math.Min(w * 8, Height), Math.Min(h * 8, Height), Int(_, 1), Int(_, 2), Bool(_, 5), Bool(_, 6));
+                Screen.Blit(Cart.Sprites, (n % 16) * 8, (n / 16) * 8, Math.Min(w * 8, Height), Math.Min(h * 8, Height), Int(args, 1), Int(args, 2), Bool(args, 5), Bool(args, 6));
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "sspr", _ =>
+            Set(_script.Globals, "sspr", args =>
             {
-                int w = Int(_, 2), h = Int(_, 3);
-                Screen.BlitScaled(Cart.Sprites, Int(_, 0), Int(_, 1), w, h, Int(_, 4), Int(_, 5), Has(_, 6) ? Int(_, 6) : w, Has(_, 7) ? Int(_, 7) : h, Bool(_, 8), Bool(_, 9));
+                int w = Int(args, 2), h = Int(args, 3);
+                Screen.BlitScaled(Cart.Sprites, Int(args, 0), Int(args, 1), w, h, Int(args, 4), Int(args, 5), Has(args, 6) ? Int(args, 6) : w, Has(args, 7) ? Int(args, 7) : h, Bool(args, 8), Bool(args, 9));
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "map", _ =>
+            Set(_script.Globals, "map", args =>
             {
-                int cx = Int(_, 0), cy = Int(_, 1), tx = Int(_, 2), ty = Int(_, 3);
+                int cx = Int(args, 0), cy = Int(args, 1), tx = Int(args, 2), ty = Int(args, 3);
                 // The default 24 by 16 cells of 8 pixels cover the 192 by 128 screen exactly.
-                int cols = Has(_, 4) ? Int(_, 4) : 24, rows = Has(_, 5) ? Int(_, 5) : 16;
-                int flag = Has(_, 6) ? Int(_, 6) & 255 : 0;
+                int cols = Has(args, 4) ? Int(args, 4) : 24, rows = Has(args, 5) ? Int(args, 5) : 16;
+                int flag = Has(args, 6) ? Int(args, 6) & 255 : 0;
                 for (var y = 0; y < rows; y++)
                     for (var x = 0; x < cols; x++)
                     {
@@ -506,102 +506,102 @@ namespace SoapBox
                     }
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "camera", _ => { Screen.CameraX = Int(_, 0); Screen.CameraY = Int(_, 1); return DynValue.Nil; });
-            Set(_script.Globals, "clip", _ =>
+            Set(_script.Globals, "camera", args => { Screen.CameraX = Int(args, 0); Screen.CameraY = Int(args, 1); return DynValue.Nil; });
+            Set(_script.Globals, "clip", args =>
             {
-                if (Has(_, 0)) Screen.Clip(Int(_, 0), Int(_, 1), Has(_, 2) ? Int(_, 2) : Width, Has(_, 3) ? Int(_, 3) : Height);
+                if (Has(args, 0)) Screen.Clip(Int(args, 0), Int(args, 1), Has(args, 2) ? Int(args, 2) : Width, Has(args, 3) ? Int(args, 3) : Height);
                 else Screen.ClipOff();
                 return DynValue.Nil;
             });
 
             // The palette. pal(c, d) draws colour c as d from now on, pal(c) puts c back and pal() puts all
             // of them back.
-            Set(_script.Globals, "pal", _ =>
+            Set(_script.Globals, "pal", args =>
             {
-                if (Has(_, 0)) Screen.DrawColours[Int(_, 0) & 15] = (byte)(Has(_, 1) ? Int(_, 1) & 15 : Int(_, 0) & 15);
+                if (Has(args, 0)) Screen.DrawColours[Int(args, 0) & 15] = (byte)(Has(args, 1) ? Int(args, 1) & 15 : Int(args, 0) & 15);
                 else for (var i = 0; i < 16; i++) Screen.DrawColours[i] = (byte)i;
                 return DynValue.Nil;
             });
 
             // Which colours are see-through. palt() makes only colour 0 see-through again.
-            Set(_script.Globals, "palt", _ =>
+            Set(_script.Globals, "palt", args =>
             {
                 // palt(c) alone makes c see-through; palt(c, false) makes it solid.
-                if (Has(_, 0)) Screen.SeeThrough[Int(_, 0) & 15] = !Has(_, 1) || _[1].CastToBool();
+                if (Has(args, 0)) Screen.SeeThrough[Int(args, 0) & 15] = !Has(args, 1) || args[1].CastToBool();
                 else for (var i = 0; i < 16; i++) Screen.SeeThrough[i] = i == 0;
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "sget", _ => { int x = Int(_, 0), y = Int(_, 1); return DynValue.NewNumber(InSheet(x, y) ? Cart.Sprites.Pixels[y * Height + x] & 15 : 0); });
-            Set(_script.Globals, "sset", _ => { int x = Int(_, 0), y = Int(_, 1); if (InSheet(x, y)) Cart.Sprites.Pixels[y * Height + x] = (byte)Colour(_, 2); return DynValue.Nil; });
-            Set(_script.Globals, "fget", _ =>
+            Set(_script.Globals, "sget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InSheet(x, y) ? Cart.Sprites.Pixels[y * Height + x] & 15 : 0); });
+            Set(_script.Globals, "sset", args => { int x = Int(args, 0), y = Int(args, 1); if (InSheet(x, y)) Cart.Sprites.Pixels[y * Height + x] = (byte)Colour(args, 2); return DynValue.Nil; });
+            Set(_script.Globals, "fget", args =>
             {
-                int f = Cart.Flags[Int(_, 0) & 255];
-                if (!Has(_, 1)) return DynValue.NewNumber(f);
+                int f = Cart.Flags[Int(args, 0) & 255];
+                if (!Has(args, 1)) return DynValue.NewNumber(f);
                 // The bit index wraps into 0 to 7, so fget(n, 9) reads bit 1.
-                return DynValue.NewBoolean((f & (1 << (Int(_, 1) & 7))) != 0);
+                return DynValue.NewBoolean((f & (1 << (Int(args, 1) & 7))) != 0);
             });
-            Set(_script.Globals, "fset", _ =>
+            Set(_script.Globals, "fset", args =>
             {
-                int n = Int(_, 0) & 255;
+                int n = Int(args, 0) & 255;
                 // With three arguments, one bit is set or cleared, and a nil third argument clears
                 // it. With two, all eight bits are replaced.
-                if (_.Count >= 3) { int bit = 1 << (Int(_, 1) & 7); Cart.Flags[n] = (byte)(_[2].CastToBool() ? Cart.Flags[n] | bit : Cart.Flags[n] & ~bit); }
-                else Cart.Flags[n] = (byte)(Int(_, 1) & 255);
+                if (args.Count >= 3) { int bit = 1 << (Int(args, 1) & 7); Cart.Flags[n] = (byte)(args[2].CastToBool() ? Cart.Flags[n] | bit : Cart.Flags[n] & ~bit); }
+                else Cart.Flags[n] = (byte)(Int(args, 1) & 255);
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "mget", _ => { int x = Int(_, 0), y = Int(_, 1); return DynValue.NewNumber(InMap(x, y) ? Cart.Map[y * Height + x] : 0); });
-            Set(_script.Globals, "mset", _ => { int x = Int(_, 0), y = Int(_, 1); if (InMap(x, y)) Cart.Map[y * Height + x] = (byte)(Int(_, 2) & 255); return DynValue.Nil; });
+            Set(_script.Globals, "mget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InMap(x, y) ? Cart.Map[y * Height + x] : 0); });
+            Set(_script.Globals, "mset", args => { int x = Int(args, 0), y = Int(args, 1); if (InMap(x, y)) Cart.Map[y * Height + x] = (byte)(Int(args, 2) & 255); return DynValue.Nil; });
 
             // Controls
-            Set(_script.Globals, "btn", _ => !Has(_, 0) ? DynValue.NewNumber(_held) : DynValue.NewBoolean(Button(_[0]) is int b && b >= 0 && (_held & (1 << b)) != 0));
-            Set(_script.Globals, "btnp", _ => !Has(_, 0) ? DynValue.NewNumber(_pressed) : DynValue.NewBoolean(Button(_[0]) is int b && b >= 0 && (_pressed & (1 << b)) != 0));
-            Set(_script.Globals, "mouse", _ => DynValue.NewTuple(
+            Set(_script.Globals, "btn", args => !Has(args, 0) ? DynValue.NewNumber(_held) : DynValue.NewBoolean(Button(args[0]) is int b && b >= 0 && (_held & (1 << b)) != 0));
+            Set(_script.Globals, "btnp", args => !Has(args, 0) ? DynValue.NewNumber(_pressed) : DynValue.NewBoolean(Button(args[0]) is int b && b >= 0 && (_pressed & (1 << b)) != 0));
+            Set(_script.Globals, "mouse", args => DynValue.NewTuple(
                 DynValue.NewNumber(Controls.MouseX), DynValue.NewNumber(Controls.MouseY),
                 DynValue.NewBoolean((_mouseHeld & 1) != 0), DynValue.NewBoolean((_mouseHeld & 2) != 0), DynValue.NewNumber(_wheel)));
             // Defaults to button 0; only buttons 0 and 1 are read.
-            Set(_script.Globals, "mousep", _ => { int b = Has(_, 0) ? Int(_, 0) : 0; return DynValue.NewBoolean(b >= 0 && b < 2 && (_mousePressed & (1 << b)) != 0); });
+            Set(_script.Globals, "mousep", args => { int b = Has(args, 0) ? Int(args, 0) : 0; return DynValue.NewBoolean(b >= 0 && b < 2 && (_mousePressed & (1 << b)) != 0); });
 
             // Sound does not exist yet, but the functions are here so a cart that asks for a sound still runs.
-            Set(_script.Globals, "sfx", _ => DynValue.Nil);
-            Set(_script.Globals, "music", _ => DynValue.Nil);
+            Set(_script.Globals, "sfx", args => DynValue.Nil);
+            Set(_script.Globals, "music", args => DynValue.Nil);
 
             // Maths
 
             // Picks at random. `rnd()` is between 0 and 1, `rnd(5)` is 0 to 5 and `rnd({ ... })` is one of the things
             // in the table.
-            Set(_script.Globals, "rnd", _ =>
+            Set(_script.Globals, "rnd", args =>
             {
-                if (_.Count > 0 && _[0].Type == DataType.Table)
+                if (args.Count > 0 && args[0].Type == DataType.Table)
                 {
                     // Picks an index from 1 to the table's length. An empty table gives nil.
-                    Table t = _[0].Table; int n = t.Length; return n <= 0 ? DynValue.Nil : t.Get(_random.Next(n) + 1);
+                    Table t = args[0].Table; int n = t.Length; return n <= 0 ? DynValue.Nil : t.Get(_random.Next(n) + 1);
                 }
                 // NextDouble is at least 0 and below 1, so rnd(5) is at least 0 and below 5. With
                 // no argument, the upper limit is 1.
-                return DynValue.NewNumber(_random.NextDouble() * Num(_, 0, 1));
+                return DynValue.NewNumber(_random.NextDouble() * Num(args, 0, 1));
             });
             // The same seed repeats the same sequence. Until srand is called, the generator is
             // unseeded and differs on each run.
-            Set(_script.Globals, "srand", _ => { _random = new Random(Int(_, 0)); return DynValue.Nil; });
-            Set(_script.Globals, "flr", _ => DynValue.NewNumber(Math.Floor(Num(_, 0))));
-            Set(_script.Globals, "ceil", _ => DynValue.NewNumber(Math.Ceiling(Num(_, 0))));
-            Set(_script.Globals, "abs", _ => DynValue.NewNumber(Math.Abs(Num(_, 0))));
-            Set(_script.Globals, "sgn", _ => DynValue.NewNumber(Num(_, 0) < 0 ? -1 : 1));
-            Set(_script.Globals, "min", _ => DynValue.NewNumber(Math.Min(Num(_, 0), Num(_, 1))));
-            Set(_script.Globals, "max", _ => DynValue.NewNumber(Math.Max(Num(_, 0), Num(_, 1))));
+            Set(_script.Globals, "srand", args => { _random = new Random(Int(args, 0)); return DynValue.Nil; });
+            Set(_script.Globals, "flr", args => DynValue.NewNumber(Math.Floor(Num(args, 0))));
+            Set(_script.Globals, "ceil", args => DynValue.NewNumber(Math.Ceiling(Num(args, 0))));
+            Set(_script.Globals, "abs", args => DynValue.NewNumber(Math.Abs(Num(args, 0))));
+            Set(_script.Globals, "sgn", args => DynValue.NewNumber(Num(args, 0) < 0 ? -1 : 1));
+            Set(_script.Globals, "min", args => DynValue.NewNumber(Math.Min(Num(args, 0), Num(args, 1))));
+            Set(_script.Globals, "max", args => DynValue.NewNumber(Math.Max(Num(args, 0), Num(args, 1))));
             // Takes the middle of three values in any order: mid(5, 1, 3) is max(1, min(5, 3)) =
             // 3.
-            Set(_script.Globals, "mid", _ => { double a = Num(_, 0), b = Num(_, 1), c = Num(_, 2); return DynValue.NewNumber(Math.Max(Math.Min(a, b), Math.Min(Math.Max(a, b), c))); });
+            Set(_script.Globals, "mid", args => { double a = Num(args, 0), b = Num(args, 1), c = Num(args, 2); return DynValue.NewNumber(Math.Max(Math.Min(a, b), Math.Min(Math.Max(a, b), c))); });
             // Negative input gives 0 rather than NaN.
-            Set(_script.Globals, "sqrt", _ => DynValue.NewNumber(Math.Sqrt(Math.Max(0, Num(_, 0)))));
-            Set(_script.Globals, "sin", _ => DynValue.NewNumber(Math.Sin(Num(_, 0))));
-            Set(_script.Globals, "cos", _ => DynValue.NewNumber(Math.Cos(Num(_, 0))));
-            Set(_script.Globals, "atan2", _ => DynValue.NewNumber(Math.Atan2(Num(_, 0), Num(_, 1))));
-            Set(_script.Globals, "time", _ => DynValue.NewNumber(Time));
-            Set(_script.Globals, "log", _ => { var line = new System.Text.StringBuilder(); for (var i = 0; i < _.Count; i++) { if (i > 0) line.Append(' '); line.Append(_[i].ToPrintString()); } _log?.Invoke("cart: " + line); return DynValue.Nil; });
+            Set(_script.Globals, "sqrt", args => DynValue.NewNumber(Math.Sqrt(Math.Max(0, Num(args, 0)))));
+            Set(_script.Globals, "sin", args => DynValue.NewNumber(Math.Sin(Num(args, 0))));
+            Set(_script.Globals, "cos", args => DynValue.NewNumber(Math.Cos(Num(args, 0))));
+            Set(_script.Globals, "atan2", args => DynValue.NewNumber(Math.Atan2(Num(args, 0), Num(args, 1))));
+            Set(_script.Globals, "time", args => DynValue.NewNumber(Time));
+            Set(_script.Globals, "log", args => { var line = new System.Text.StringBuilder(); for (var i = 0; i < args.Count; i++) { if (i > 0) line.Append(' '); line.Append(args[i].ToPrintString()); } _log?.Invoke("cart: " + line); return DynValue.Nil; });
             // The count covers the whole managed heap in kilobytes, not only the cart's own use.
             // Any other argument gives 0.
-            Set(_script.Globals, "collectgarbage", _ => DynValue.NewNumber(Has(_, 0) && _[0].CastToString() == "count" ? GC.GetTotalMemory(false) / 1024.0 : 0));
+            Set(_script.Globals, "collectgarbage", args => DynValue.NewNumber(Has(args, 0) && args[0].CastToString() == "count" ? GC.GetTotalMemory(false) / 1024.0 : 0));
         }
 
         /// <summary>
