@@ -63,7 +63,7 @@ namespace SoapBox
 
         /// <summary>How much memory the cart may use, in bytes, on top of what was in use when it was
         /// loaded.</summary>
-        private const long MemoryAllowance = 805306368;
+        private const long MemoryAllowance = 768L * 1024 * 1024;
 
         /// <summary>
         /// Runs the cart's main chunk and its _init, _update and _draw functions inside one coroutine, one
@@ -109,7 +109,7 @@ namespace SoapBox
         private int _mouseHeld;
         private int _mousePressed;
         private float _wheel;
-        private readonly int[] _heldFor = new int[6];
+        private readonly int[] _heldFor = new int[Controls.Count];
 
         public readonly Surface Screen = new Surface(Width, Height);
         public readonly Surface Shown = new Surface(Width, Height);
@@ -133,7 +133,7 @@ namespace SoapBox
             Controls.Pressed = 0;
             _held = Controls.Held | previous;
             _pressed = 0;
-            for (var b = 0; b < 6; b++)
+            for (var b = 0; b < Controls.Count; b++)
             {
                 int bit = 1 << b;
                 // _heldFor is 1 on the step of the press and grows by one for each step the button
@@ -420,19 +420,18 @@ namespace SoapBox
         {
             // Buttons are 0 to 5, floored, or a name from Controls.Names in any letter case.
             // Anything else is -1 and reads as not pressed.
-            if (v.Type == DataType.Number) { int b = (int)Math.Floor(v.Number); return b < 0 || b >= 6 ? -1 : b; }
+            if (v.Type == DataType.Number) { int b = (int)Math.Floor(v.Number); return b < 0 || b >= Controls.Count ? -1 : b; }
             return v.Type == DataType.String ? Array.IndexOf(Controls.Names, v.String.Trim().ToLowerInvariant()) : -1;
         }
 
         /// <summary>
-        /// The sprite sheet is read as 128 by 128 pixels, Height on both sides, with rows Height
-        /// apart: 16 by 16 sprites of 8 pixels.
+        /// The sprite sheet is 128 by 128 pixels: 16 by 16 sprites of 8 pixels.
         /// </summary>
-        private static bool InSheet(int x, int y) => x >= 0 && y >= 0 && x < Height && y < Height;
+        private static bool InSheet(int x, int y) => x >= 0 && y >= 0 && x < Cart.SheetSize && y < Cart.SheetSize;
         /// <summary>
-        /// The map is 128 cells wide and 64 tall, and its rows are also Height apart.
+        /// The map is 128 cells wide and 64 tall.
         /// </summary>
-        private static bool InMap(int x, int y) => x >= 0 && y >= 0 && x < Height && y < 64;
+        private static bool InMap(int x, int y) => x >= 0 && y >= 0 && x < Cart.MapWidth && y < Cart.MapHeight;
 
         /// <summary>
         /// Puts the cart's built-in functions into its globals.
@@ -478,7 +477,7 @@ namespace SoapBox
                 int w = Math.Max(1, Has(args, 3) ? Int(args, 3) : 1), h = Math.Max(1, Has(args, 4) ? Int(args, 4) : 1);
                 // Sprite n sits at column n % 16 and row n / 16, so sprite 37 starts at (40, 16).
                 // The size is kept between one sprite and the whole sheet.
-                Screen.Blit(Cart.Sprites, (n % 16) * 8, (n / 16) * 8, Math.Min(w * 8, Height), Math.Min(h * 8, Height), Int(args, 1), Int(args, 2), Bool(args, 5), Bool(args, 6));
+                Screen.Blit(Cart.Sprites, (n % 16) * Tile, (n / 16) * Tile, Math.Min(w * Tile, Cart.SheetSize), Math.Min(h * Tile, Cart.SheetSize), Int(args, 1), Int(args, 2), Bool(args, 5), Bool(args, 6));
                 return DynValue.Nil;
             });
             Set(_script.Globals, "sspr", args =>
@@ -498,11 +497,11 @@ namespace SoapBox
                     {
                         int mx = cx + x, my = cy + y;
                         if (!InMap(mx, my)) continue;
-                        int n = Cart.Map[my * Height + mx];
+                        int n = Cart.Map[my * Cart.MapWidth + mx];
                         // Cell value 0 is never drawn. With a flag mask, only sprites that share
                         // one of its bits are drawn.
                         if (n == 0 || (flag != 0 && (Cart.Flags[n] & flag) == 0)) continue;
-                        Screen.Blit(Cart.Sprites, (n % 16) * 8, (n / 16) * 8, 8, 8, tx + x * 8, ty + y * 8, false, false);
+                        Screen.Blit(Cart.Sprites, (n % 16) * Tile, (n / 16) * Tile, Tile, Tile, tx + x * Tile, ty + y * Tile, false, false);
                     }
                 return DynValue.Nil;
             });
@@ -519,7 +518,7 @@ namespace SoapBox
             Set(_script.Globals, "pal", args =>
             {
                 if (Has(args, 0)) Screen.DrawColours[Int(args, 0) & 15] = (byte)(Has(args, 1) ? Int(args, 1) & 15 : Int(args, 0) & 15);
-                else for (var i = 0; i < 16; i++) Screen.DrawColours[i] = (byte)i;
+                else for (var i = 0; i < Palette.Count; i++) Screen.DrawColours[i] = (byte)i;
                 return DynValue.Nil;
             });
 
@@ -528,11 +527,11 @@ namespace SoapBox
             {
                 // palt(c) alone makes c see-through; palt(c, false) makes it solid.
                 if (Has(args, 0)) Screen.SeeThrough[Int(args, 0) & 15] = !Has(args, 1) || args[1].CastToBool();
-                else for (var i = 0; i < 16; i++) Screen.SeeThrough[i] = i == 0;
+                else for (var i = 0; i < Palette.Count; i++) Screen.SeeThrough[i] = i == 0;
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "sget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InSheet(x, y) ? Cart.Sprites.Pixels[y * Height + x] & 15 : 0); });
-            Set(_script.Globals, "sset", args => { int x = Int(args, 0), y = Int(args, 1); if (InSheet(x, y)) Cart.Sprites.Pixels[y * Height + x] = (byte)Colour(args, 2); return DynValue.Nil; });
+            Set(_script.Globals, "sget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InSheet(x, y) ? Cart.Sprites.Pixels[y * Cart.SheetSize + x] & 15 : 0); });
+            Set(_script.Globals, "sset", args => { int x = Int(args, 0), y = Int(args, 1); if (InSheet(x, y)) Cart.Sprites.Pixels[y * Cart.SheetSize + x] = (byte)Colour(args, 2); return DynValue.Nil; });
             Set(_script.Globals, "fget", args =>
             {
                 int f = Cart.Flags[Int(args, 0) & 255];
@@ -549,8 +548,8 @@ namespace SoapBox
                 else Cart.Flags[n] = (byte)(Int(args, 1) & 255);
                 return DynValue.Nil;
             });
-            Set(_script.Globals, "mget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InMap(x, y) ? Cart.Map[y * Height + x] : 0); });
-            Set(_script.Globals, "mset", args => { int x = Int(args, 0), y = Int(args, 1); if (InMap(x, y)) Cart.Map[y * Height + x] = (byte)(Int(args, 2) & 255); return DynValue.Nil; });
+            Set(_script.Globals, "mget", args => { int x = Int(args, 0), y = Int(args, 1); return DynValue.NewNumber(InMap(x, y) ? Cart.Map[y * Cart.MapWidth + x] : 0); });
+            Set(_script.Globals, "mset", args => { int x = Int(args, 0), y = Int(args, 1); if (InMap(x, y)) Cart.Map[y * Cart.MapWidth + x] = (byte)(Int(args, 2) & 255); return DynValue.Nil; });
 
             // Controls
             Set(_script.Globals, "btn", args => !Has(args, 0) ? DynValue.NewNumber(_held) : DynValue.NewBoolean(Button(args[0]) is int b && b >= 0 && (_held & (1 << b)) != 0));
