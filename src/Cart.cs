@@ -31,6 +31,7 @@ namespace SoapBox
         public const int SpriteCount = 256;
         public const int MapWidth = 128;
         public const int MapHeight = 64;
+        const int FlagsPerRow = 64;
 
         public string Name = "";
         public string Author = "";
@@ -152,9 +153,8 @@ namespace SoapBox
                     }
                     break;
                 case FlagsMark:
-                    // Flags use 64 to a row, so 256 flags are 4 lines of 128 hex characters. Write
-                    // uses the same count and must change with this.
-                    ReadBytes(body, Flags, MapHeight);
+                    // Flags use 64 to a row, so 256 flags are 4 lines of 128 hex characters.
+                    ReadBytes(body, Flags, FlagsPerRow);
                     break;
                 case MapMark:
                     // A map row is 128 bytes, or 256 hex characters, and there are up to 64 rows.
@@ -231,7 +231,7 @@ namespace SoapBox
             {
                 sb.Append(FlagsMark).Append('\n');
                 // This is always all 4 rows (256 / 64) or no section at all.
-                WriteBytes(sb, Flags, MapHeight, Flags.Length / MapHeight);
+                WriteBytes(sb, Flags, FlagsPerRow, Flags.Length / FlagsPerRow);
             }
 
             // Trailing empty map rows are dropped, so a small level costs what it weighs.
