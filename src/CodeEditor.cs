@@ -254,7 +254,7 @@ namespace SoapBox
                         int width = 1;
                         // The caret goes back to the previous even column: from column 4 two
                         // spaces go, from column 3 one. Below column 2 one character goes.
-                        if (Col <= Indent(line) && Col >= 2) width = (Col - 1) % 2 + 1;
+                        if (Col <= Indent(line) && Col >= TabSize) width = (Col - 1) % TabSize + 1;
                         _lines[Line] = line.Remove(Col - width, width);
                         Col -= width;
                     }
@@ -321,8 +321,6 @@ namespace SoapBox
             }
             string text = _lines[Line];
             int i = Col;
-            // Spaces are skipped, then a run of word characters or of
-            // punctuation, whichever comes first.
             while (i > 0 && char.IsWhiteSpace(text[i - 1])) i--;
             // Spaces are skipped, then a run of word characters or of punctuation, whichever comes
             // first. From the end of "foo.bar" this stops at column 4.
@@ -651,8 +649,7 @@ namespace SoapBox
             _areaH = h;
             _textX = x + gutter + 4;
             _textY = y + 3;
-            // Rows come at 10 pixels each, the same as LinePitch.
-            _rows = Math.Max(1, (h - 3) / 10);
+            _rows = Math.Max(1, (h - 3) / LinePitch);
             _cols = Math.Max(1, (w - gutter - 8) / SpaceWidth);
             if (Top > Math.Max(0, _lines.Count - 1)) Top = Math.Max(0, _lines.Count - 1);
 
@@ -664,7 +661,7 @@ namespace SoapBox
             {
                 int line = Top + r;
                 if (line >= _lines.Count) break;
-                int py = _textY + r * 10;
+                int py = _textY + r * LinePitch;
                 string number = (line + 1).ToString();
                 bool errored = line == ErrorLine - 1;
                 int shade = errored ? 5 : (line == Line) ? 3 : 1;
@@ -691,7 +688,7 @@ namespace SoapBox
             }
             // The caret also shows at the column just past the last visible one.
             if (caretOn && Line >= Top && Line < Top + _rows && Col >= Left && Col <= Left + _cols)
-                s.RectFill(_textX + (Col - Left) * SpaceWidth - 1, _textY + (Line - Top) * 10 - 2, 1, 10, 9);
+                s.RectFill(_textX + (Col - Left) * SpaceWidth - 1, _textY + (Line - Top) * LinePitch - 2, 1, 10, 9);
             if (_lines.Count > _rows)
             {
                 // The thumb is sized to the share of lines shown, but at least 6 pixels: with 196
