@@ -312,13 +312,7 @@ namespace SoapBox
             Cart cart = new Cart
             {
                 Name = CartFiles.FreeName(CartFiles.List(own, false), "my cart"),
-                Code = "-- my new cart\n-- the arrows move the bubble, z changes its colour.\n" +
-                       "-- ctrl+r runs it, esc goes back to the game.\n\nx, y = 96, 64\nc = 9\n\n" +
-                       "function _update()\n  if btn(\"left\") then x = x - 1 end\n" +
-                       "  if btn(\"right\") then x = x + 1 end\n  if btn(\"up\") then y = y - 1 end\n" +
-                       "  if btn(\"down\") then y = y + 1 end\n  if btnp(\"a\") then c = c % 15 + 1 end\nend\n\n" +
-                       "function _draw()\n  cls(13)\n  circf(x, y, 10, c)\n  circ(x, y, 10, 3)\n" +
-                       "  pset(x - 4, y - 4, 3)\n  print(\"hello from soap box!\", 4, 4, 3)\nend"
+                Code = Cart.StarterCode
             };
             string path = CartFiles.FreePath(own, cart.Name);
             try { CartFiles.Save(cart, path); }
