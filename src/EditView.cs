@@ -103,21 +103,21 @@ internal sealed class EditView
         int right = 372;
 
         SmallButton(s, Button.Close, right, hover);
-        var cross = hover == Button.Close ? (byte)3 : (byte)2;
+        var cross = hover == Button.Close ? 3 : 2;
         s.Line(right + 3, 4, right + 7, 8, cross);
         s.Line(right + 7, 4, right + 3, 8, cross);
         right -= 12;
 
         SmallButton(s, Button.Size, right, hover);
-        s.Print(sizeLabel, right + 3, 4, hover == Button.Size ? (byte)3 : (byte)2);
+        s.Print(sizeLabel, right + 3, 4, hover == Button.Size ? 3 : 2);
         right -= 12;
 
         SmallButton(s, Button.Help, right, hover);
-        s.Print("?", right + 3, 4, hover == Button.Help || ShowHelp ? (byte)3 : (byte)2);
+        s.Print("?", right + 3, 4, hover == Button.Help || ShowHelp ? 3 : 2);
         right -= 32;
 
         Box(Button.Run, right, 2, 29, StatusHeight);
-        s.RoundRectFill(right, 2, 29, StatusHeight, 3, hover == Button.Run ? (byte)15 : (byte)14);
+        s.RoundRectFill(right, 2, 29, StatusHeight, 3, hover == Button.Run ? 15 : 14);
         DrawPlay(s, right + 5, 4, 3);
         s.Print("run", right + 12, 4, 3);
 
@@ -133,7 +133,7 @@ internal sealed class EditView
         {
             // Past 58 characters the message is cut to 57 and an ellipsis.
             var message = _message.Length > 58 ? _message.Substring(0, 57) + "…" : _message;
-            s.Print(message, 4, statusTop + 2, (byte)(_messageError ? 9 : 7));
+            s.Print(message, 4, statusTop + 2, _messageError ? 9 : 7);
         }
         else
         {
@@ -294,17 +294,17 @@ internal sealed class EditView
         // After the 14 help lines, this row starts 20 + 154 pixels below the card's top.
         s.Print("colours", x + pad, line + 3, 7);
         const int step = 18;
-        for(var c = 0; c < 16; c++)
+        for(var c = 0; c < Palette.Count; c++)
         {
             // Each swatch is 16 wide with a 2-pixel gap, so the 16 swatches span 286 pixels from x
             // 58.
             int cx = x + second + c * step;
-            s.RectFill(cx, line, step - 2, 14, (byte)c);
+            s.RectFill(cx, line, step - 2, 14, c);
             s.Rect(cx, line, step - 2, 14, 1);
             var n = c.ToString();
             // The ink comes from this fixed list of swatch numbers, not from the swatch's colour,
             // so the list has to change along with the palette.
-            var ink = (byte)(c == 0 || c == 1 || c == 4 || c == 10 || c == 11 || c == 14 ? 3 : 0);
+            var ink = c == 0 || c == 1 || c == 4 || c == 10 || c == 11 || c == 14 ? 3 : 0;
             // The number is centred in the 16-pixel swatch at (16 − text width) / 2.
             s.Print(n, cx + (step - 2 - PixelFont.Width(n)) / 2, line + 4, ink);
         }
