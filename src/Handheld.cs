@@ -56,7 +56,7 @@ static class Handheld
     {
         var body = Shells[(int)shell];
         var pal = new uint[256];
-        for(var c = 0; c < 16; c++) pal[c] = 0xFF000000 | Palette.Rgb[c];
+        for(var c = 0; c < Palette.Count; c++) pal[c] = 0xFF000000 | Palette.Rgb[c];
         pal[Light] = 0xFF000000 | body[0];
         pal[Body] = 0xFF000000 | body[1];
         pal[Shade] = 0xFF000000 | body[2];
@@ -111,7 +111,7 @@ static class Handheld
         DrawPad(s, held);
 
         // A shadow under each button, then the buttons.
-        s.CircFill(MenuX, MenuY - 17, 5, Shade);
+        s.CircFill(BX + 1, BY + 1, 5, Shade);
         // This shadow sits one pixel down and right of A and is drawn first, so A covers all but
         // its edge.
         s.CircFill(AX + 1, AY + 1, 5, Shade);
@@ -140,12 +140,12 @@ static class Handheld
         // looks pressed into the plastic.
         const string mark = "soap box";
         // The name is centred on the 192-wide screen, not on the whole shell.
-        var at = ScreenX + (192 - PixelFont.Width(mark)) / 2;
+        var at = ScreenX + (Runner.Width - PixelFont.Width(mark)) / 2;
         var line = 145;
         // The light copy goes one row lower first and Deep is printed over it, so only the bottom
         // edge stays light.
-        s.Print("soap box", at, line + 1, Light);
-        s.Print("soap box", at, line, Deep);
+        s.Print(mark, at, line + 1, Light);
+        s.Print(mark, at, line, Deep);
     }
 
     /// <summary>
@@ -185,7 +185,7 @@ static class Handheld
     public static bool OnScreen(int x, int y)
     {
         // The game's 192 by 128 picture covers 34 to 225 across and 10 to 137 down.
-        return x >= ScreenX && y >= ScreenY && x < ScreenX + 192 && y < ScreenY + 128;
+        return x >= ScreenX && y >= ScreenY && x < ScreenX + Runner.Width && y < ScreenY + Runner.Height;
     }
 
     /// <summary>

@@ -74,12 +74,12 @@ internal sealed class LineInput
         s.RoundRectFill(x, y, w, 12, 3, 11);
         // This is how many characters fit at 6 pixels each inside 4 pixels of padding, and at
         // least 1. A width of 100 gives 15.
-        var show = System.Math.Max(1, (w - 8) / 6);
+        var show = System.Math.Max(1, (w - 8) / PixelFont.Advance);
         // The view scrolls so the caret stays on show: with the caret at 20 and 15 shown, it
         // starts at 5.
         var from = System.Math.Max(0, Caret - show);
         var shown = Text.Substring(from, System.Math.Min(show, Text.Length - from));
         s.Print(shown, x + 4, y + 3, 3);
-        if(caretOn) s.RectFill(x + 4 + (Caret - from) * 6 - 1, y + 1, 1, 10, 9);
+        if(caretOn) s.RectFill(x + 4 + (Caret - from) * PixelFont.Advance - 1, y + 1, 1, 10, 9);
     }
 }
