@@ -1068,12 +1068,12 @@ namespace SoapBox
                     if (item >= 0) { _shelf.Selected = item; ActivateShelf(); }
                     else if (!_shelf.Renaming) CloseShelf();
                 }
-                else if (fy < 14)
+                else if (fy < EditView.BarHeight)
                 {
                     if (_editHover != EditView.Button.None) _editPressed = _editHover;
                     else PressTitleRow(mouse);
                 }
-                else if (fy < 245)
+                else if (fy < EditView.CodeTop + EditView.CodeHeight)
                 {
                     _codePress = true;
                     _input.MouseDown = true;
@@ -1098,7 +1098,7 @@ namespace SoapBox
                 _codePress = false;
             }
             // The code scrolls with the wheel too (when nothing covers it)
-            if (over && !edit.ShowHelp && !_editShelf && fy >= 14) _input.Wheel = Input.mouseScrollDelta.y;
+            if (over && !edit.ShowHelp && !_editShelf && fy >= EditView.CodeTop) _input.Wheel = Input.mouseScrollDelta.y;
         }
 
         void ClickEdit(EditView.Button button)
